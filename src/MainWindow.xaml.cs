@@ -766,6 +766,8 @@ namespace galrador
                         catch (Exception ex)
                         {
                             IxrevikLogger.Error("sx_chdir exception", new { ex.Message });
+                            AddSystemMessage("Failed to change directory to: " + newCwd);
+                            return;
                         }
                     }
                     _currentWorkingDirectory = newCwd;
